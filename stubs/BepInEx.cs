@@ -81,7 +81,7 @@ namespace BepInEx.Configuration
                 if (_read.TryGetValue(id, out var text)) entry.Value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture);
                 return entry;
             }
-            if (!_lines.Contains("[" + section + "]")) _lines.Add("[" + section + "]");
+            if (!_lines.Contains("\n[" + section + "]")) _lines.Add("\n[" + section + "]");
             _lines.Add("\n## " + configDescription?.Text);
             _lines.Add(key + " = " + Convert.ToString(defaultValue, CultureInfo.InvariantCulture));
             Directory.CreateDirectory(Path.GetDirectoryName(_path));
