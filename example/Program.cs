@@ -26,7 +26,7 @@ inCart.inCartObjects.Add(new PhysGrabInCart.CartObject { physGrabObject = listed
 var inBounds = Valuable("怀表", ValuableVolume.Type.Small, new Vector3(0.5f, 0f, 1f));
 
 // 提取点，附近 2 米处一件；另有一件远离两者
-var extraction = Add<ExtractionPoint>("提取点", new Vector3(20f, 0f, 0f));
+Add<ExtractionPoint>("提取点", new Vector3(20f, 0f, 0f));
 var atExtraction = Valuable("钢琴", ValuableVolume.Type.Big, new Vector3(22f, 0f, 0f));
 var away = Valuable("落地钟", ValuableVolume.Type.Tall, new Vector3(-20f, 0f, 0f));
 var all = new[] { listed, inBounds, atExtraction, away };
