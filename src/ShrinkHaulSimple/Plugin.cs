@@ -193,7 +193,6 @@ namespace ShrinkHaulSimple
                     for (int i = 0; i < pts.Length; i++)
                         if (pts[i] != null) extractions.Add(pts[i].transform.position);
             }
-            float extR = ExtractionRadius;
 
             for (int v = 0; v < all.Length; v++)
             {
@@ -216,7 +215,7 @@ namespace ShrinkHaulSimple
                 {
                     var p = valuable.transform.position;
                     for (int i = 0; i < extractions.Count; i++)
-                        if (Vector3.Distance(p, extractions[i]) <= extR) { atExtraction = true; break; }
+                        if (Vector3.Distance(p, extractions[i]) <= ExtractionRadius) { atExtraction = true; break; }
                 }
 
                 // 目标缩放值：按体型倍率，推车内再额外缩小
